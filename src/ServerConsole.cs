@@ -159,6 +159,3 @@ internal static class ServerConsole {
         }
     }
 }
-internal static class ServerSigning {
-    internal const string PublicXml = "<RSAKeyValue><Modulus>xZw+L7xAJbC571i/McuCyqJhJoLGWS9w558J96hpgZXy8pQ0aAwfR3H8bTsm5tXARzPTNjNFW48x6Xtb81KrxRffDaTjGEeiAbbrC6U25LMl38Ty4f6HKAVp9HnZAWFMvdohIr1y+Y0NaSERaA0yQCsL9J0VhEKMuLqelRlANDywTToyT3E1ru00usG/lJrLwIDStMMa1LihVPoIOtRp+zxma6UHaj8zVYsyWq/nBi8aLjxMuge+U71MaX8rwiTfN/q5g/MzKm1Hoxt8qe5rf0LcsjTnCNwfrSX59VcMDnP/Uk0Yy+9425f3VN4J2S088PTxVigTndogCGyU61nh8v9LrcTrfMNUZtA4cGfTemZZ+7rLWXdCfNo4n3eXZ6ZCeAWFHHES3Q9bEg6c3m3uMG2BcRgtAKp/Q4HE2cFeibxh3QrCreG1vIXqx/DCiWGHgbRG4KRcQsYwNjYHIXfV6GCwZs6WiZMacZgB9sAUBWINNTaTOA5QB9tVy4RA/SWb</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-}
