@@ -1,8 +1,15 @@
 /* Stand-in for the kernel32.dll functions that ServerConsole.exe calls, for Mono on Linux. The
    stand-in package maps kernel32.dll to this library in ServerConsole.exe.config. It runs inside
    the mono executable and calls Mono's embedding API, which that executable exports. */
+#include <dirent.h>
+#include <signal.h>
 #include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/prctl.h>
 #include <sys/stat.h>
+#include <unistd.h>
 #include <mono/metadata/appdomain.h>
 #include <mono/metadata/object.h>
 
@@ -49,3 +56,66 @@ intptr_t CreateFileW(const mono_unichar2 *w, uint32_t access, uint32_t share, vo
     return result;
 }
 
+/* A job's members are the launcher's own processes: Mono hands AssignProcessToJobObject its own
+   process handle, not a pid, so the members are read from /proc. */
+struct job { uint32_t flags; int members; };
+/* JOBOBJECT_EXTENDED_LIMIT_INFORMATION, as ChildJob lays it out. */
+struct limits {
+    int64_t user_time, job_time; uint32_t flags; uintptr_t min_set, max_set; uint32_t active;
+    uintptr_t affinity; uint32_t priority, scheduling; uint64_t io[6];
+    uintptr_t process_memory, job_memory, peak_process, peak_job;
+};
+
+/* The parent of a live process, or -1 when it is gone or a zombie. */
+static int parent_of(int pid) {
+    char name[32], text[512], state;
+    int parent;
+    snprintf(name, sizeof name, "/proc/%d/stat", pid);
+    FILE *file = fopen(name, "r");
+    if (!file) return -1;
+    text[fread(text, 1, sizeof text - 1, file)] = 0;
+    fclose(file);
+    char *end = strrchr(text, ')');
+    return end && sscanf(end + 1, " %c %d", &state, &parent) == 2 && state != 'Z' ? parent : -1;
+}
+
+/* Counts the launcher's live children, or with deep all its descendants, sending each the signal
+   when it is not 0. */
+static int under_launcher(int deep, int signal) {
+    int self = getpid(), count = 0;
+    DIR *proc = opendir("/proc");
+    if (!proc) return 0;
+    for (struct dirent *entry; (entry = readdir(proc));) {
+        int pid = atoi(entry->d_name), parent = pid;
+        for (int depth = 0; pid > 0 && parent > 1 && depth < 64; depth++) {
+            if ((parent = parent_of(parent)) == self) { count++; if (signal) kill(pid, signal); break; }
+            if (!deep) break;
+        }
+    }
+    closedir(proc);
+    return count;
+}
+
+void *CreateJobObjectW(void *security, const mono_unichar2 *name) {
+    /* Orphans of the job's processes come back to the launcher, where CloseHandle finds them. */
+    return prctl(PR_SET_CHILD_SUBREAPER, 1) ? NULL : calloc(1, sizeof(struct job));
+}
+
+int SetInformationJobObject(struct job *job, int kind, struct limits *limits, uint32_t size) {
+    if (kind != 9 || size != sizeof(struct limits)) return 0;
+    job->flags = limits->flags;
+    return 1;
+}
+
+int AssignProcessToJobObject(struct job *job, void *process) {
+    return (job->members = under_launcher(0, 0)) > 0;
+}
+
+int CloseHandle(struct job *job) {
+    /* 0x2000 is kill-on-close. Killing is repeated until nothing is left, in case a process
+       started another before it was killed. */
+    if ((job->flags & 0x2000) && job->members)
+        for (int pass = 0; pass < 100 && under_launcher(1, SIGKILL); pass++) usleep(10000);
+    free(job);
+    return 1;
+}

@@ -8,6 +8,9 @@ mkdir -p "$1"
 cd "$1"
 mcs -nowarn:649 -out:ServerConsole.exe -r:System.Web.Extensions "$stubs/../src/ServerConsole.cs" "$stubs/ServerSigning.cs"
 gcc -shared -fPIC -O2 -I/usr/include/mono-2.0 -o kernel32.so "$stubs/kernel32.c"
+mkdir -p python
+cp "$stubs/server_bootstrap.py" .
+cp "$stubs/python.exe" python/
 echo '<configuration><dllmap dll="kernel32.dll" target="kernel32.so"/></configuration>' > ServerConsole.exe.config
 payload=$(find . -type f ! -name server-manifest.json | sort | while read -r f; do
     printf '"%s":"%s",' "${f#./}" "$(sha256sum "$f" | cut -d' ' -f1)"; done)

@@ -36,5 +36,16 @@ check "payload changed after signing" ended 1 "Package signature invalid"
 copy; cp "$work/product/ServerConsole.exe" "$work/copy/"; run copy --verify-package
 check "product build, maker's key" ended 1 "Package signature invalid"
 
+mkdir "$work/tmp"
+TMPDIR="$work/tmp" run package one "two words" 'a\"b' 'C:\d\'
+check "start prints exactly the arguments" [ "$status:$out" = "0:$(printf '%s\n' one "two words" 'a\"b' 'C:\d\')" ]
+check "gate file removed" [ -z "$(ls -A "$work/tmp")" ]
+run package --stand-in-exit 3
+check "server's exit status" ended 3 "--stand-in-exit"
+run package --stand-in-leave-child
+# Gone, or a zombie that no parent is left to reap.
+gone() { [ ! -e "/proc/$1" ] || grep -q 'State:.*Z' "/proc/$1/status"; }
+check "left child killed" eval 'ended 0 "child " && gone "${out##*child }"'
+
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
