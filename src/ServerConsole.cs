@@ -120,15 +120,15 @@ internal static class ServerConsole {
 
     private sealed class ChildJob : IDisposable {
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        private static extern IntPtr CreateJobObject(IntPtr a, string n);
+        private static extern IntPtr CreateJobObject(IntPtr security, string name);
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool SetInformationJobObject(IntPtr j, int k, IntPtr d, uint s);
+        private static extern bool SetInformationJobObject(IntPtr job, int infoClass, IntPtr info, uint size);
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool AssignProcessToJobObject(IntPtr j, IntPtr p);
+        private static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
         [DllImport("kernel32.dll")]
-        private static extern bool CloseHandle(IntPtr h);
-        private struct Basic { public long User, Job; public uint Flags; public UIntPtr Min, Max; public uint Active; public UIntPtr Affinity; public uint Priority, Scheduling; }
-        private struct Io { public ulong A,B,C,D,E,F; }
+        private static extern bool CloseHandle(IntPtr handle);
+        private struct Basic { public long ProcessUserTime, JobUserTime; public uint Flags; public UIntPtr MinWorkingSet, MaxWorkingSet; public uint ActiveProcesses; public UIntPtr Affinity; public uint Priority, Scheduling; }
+        private struct Io { public ulong ReadOperations, WriteOperations, OtherOperations, ReadBytes, WriteBytes, OtherBytes; }
         private struct Limits { public Basic Basic; public Io Io; public UIntPtr ProcessMemory, JobMemory, PeakProcess, PeakJob; }
         private IntPtr handle = IntPtr.Zero;
         public ChildJob() {
@@ -145,10 +145,10 @@ internal static class ServerConsole {
                 if (!SetInformationJobObject(handle, 9, ptr, (uint)size)) throw new Exception("Cannot configure server process cleanup.");
             } finally { Marshal.FreeHGlobal(ptr); }
         }
-        public void Add(Process p) {
-            if (!AssignProcessToJobObject(handle, p.Handle)) {
+        public void Add(Process process) {
+            if (!AssignProcessToJobObject(handle, process.Handle)) {
                 // The child is killed so no process keeps running outside the job.
-                if (!p.HasExited) p.Kill();
+                if (!process.HasExited) process.Kill();
                 throw new Exception("Cannot supervise server processes.");
             }
         }
