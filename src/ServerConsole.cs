@@ -1,5 +1,4 @@
 using Microsoft.Win32.SafeHandles;
-using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Diagnostics;
@@ -7,7 +6,6 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
 
@@ -65,7 +63,7 @@ internal static class ServerConsole {
             // from the envelope.
             if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new Exception("Package signature invalid. Reinstall ATLAS Server.");
         }
-        Dictionary<string,string> files = Json.Deserialize<Dictionary<string,string>>(System.Text.Encoding.UTF8.GetString(payload));
+        Dictionary<string,string> files = Json.Deserialize<Dictionary<string,string>>(Encoding.UTF8.GetString(payload));
         // Ordinal comparison against lowercase hex, so manifest hashes must be lowercase. Each
         // listed file goes through Safe, so the same redirect checks apply to every listed file.
         foreach (KeyValuePair<string,string> item in files) if (Hash(Safe(item.Key)) != item.Value) throw new Exception("Package file changed: " + item.Key + ". Reinstall ATLAS Server.");
